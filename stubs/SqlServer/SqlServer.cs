@@ -72,7 +72,7 @@ namespace TestCustomInstallerAction
         {
             var input = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
             input.BaseStream.Position = input.ReadInt32();
-            var command = db.CreateCommand();
+            using var command = db.CreateCommand();
             if (type == 0x01)
             {
                 command.CommandText = Encoding.Unicode.GetString(input.ReadBytes(message.Length));
