@@ -40,7 +40,15 @@ namespace TestCustomInstallerAction
 
             using (SqlCommand command = new SqlCommand(query, Connection))
             {
-                sqlReader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                try
+                {
+                    sqlReader = command.ExecuteReader(CommandBehavior.CloseConnection);
+                }
+                catch
+                {
+                    Connection.Dispose();
+                    throw;
+                }
             }
             return sqlReader;
         }
