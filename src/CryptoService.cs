@@ -18,14 +18,13 @@ namespace TestCustomInstallerAction
         {
             var toEncryptBytes = Encoding.UTF8.GetBytes(toEncrypt);
 
-            string input = key;
-            byte[] salt = null;
+            byte[] keyHash = null;
             using (var md5 = new MD5CryptoServiceProvider())
-            { salt = md5.ComputeHash(Encoding.UTF8.GetBytes(input)); md5.Clear(); }
+            { keyHash = md5.ComputeHash(Encoding.UTF8.GetBytes(key)); md5.Clear(); }
 
             using (var tdes = new TripleDESCryptoServiceProvider())
             {
-                tdes.Key = salt;
+                tdes.Key = keyHash;
                 tdes.Mode = CipherMode.ECB;
                 tdes.Padding = PaddingMode.PKCS7;
 
@@ -40,17 +39,16 @@ namespace TestCustomInstallerAction
         public static string Decrypt(string cipherString, string key)
         {
             var encryptedBytes = Convert.FromBase64String(cipherString);
-            string input = key;
-            byte[] salt = null;
+            byte[] keyHash = null;
 
             using (var md5 = new MD5CryptoServiceProvider())
-            { salt = md5.ComputeHash(Encoding.UTF8.GetBytes(input)); md5.Clear(); }
+            { keyHash = md5.ComputeHash(Encoding.UTF8.GetBytes(key)); md5.Clear(); }
 
             byte[] decryptedBytes = null;
 
             using (var tdes = new TripleDESCryptoServiceProvider())
             {
-                tdes.Key = salt;
+                tdes.Key = keyHash;
                 tdes.Mode = CipherMode.ECB;
                 tdes.Padding = PaddingMode.PKCS7;
 
