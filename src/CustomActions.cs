@@ -118,10 +118,9 @@ namespace TestCustomInstallerAction
                 session.Log($"Creating default security record");
 
                 string SharedSecretPlaintext = Guid.NewGuid().ToString();
-                byte[] abytes = null;
-                abytes = Guid.NewGuid().ToByteArray();
+                var saltBytes = Guid.NewGuid().ToByteArray();
 
-                var encryptedSharedSecret = CryptoService.Encrypt(SharedSecretPlaintext, Convert.ToBase64String(abytes));
+                var encryptedSharedSecret = CryptoService.Encrypt(SharedSecretPlaintext, Convert.ToBase64String(saltBytes));
 
                 // Insert default Security entry
                 string queryString2 = "INSERT INTO obtb_security (SharedSecret, Salt) VALUES (@SharedSecret, @Salt)";
@@ -132,7 +131,7 @@ namespace TestCustomInstallerAction
 
                 SqlParameter paramSalt = new SqlParameter();
                 paramSalt.ParameterName = "@Salt";
-                paramSalt.Value = Convert.ToBase64String(abytes);
+                paramSalt.Value = Convert.ToBase64String(saltBytes);
                 DataAccess.ExecuteNonQuery(queryString2, new List<SqlParameter>() { paramSS, paramSalt });
             }
 
@@ -143,9 +142,9 @@ namespace TestCustomInstallerAction
                 DataAccess.ExecuteNonQuery(queryString3, new List<SqlParameter>() { new SqlParameter("@RegKey", (object)session["REGISTRATION_KEY"] ?? DBNull.Value) });
             }
 
-            var SPTbytes = Guid.NewGuid().ToByteArray();
-            var AdminPass = CryptoService.Encrypt(session["DEFAULT_ADMIN_PASSWORD"], Convert.ToBase64String(SPTbytes));
-            var AdminSalt = Convert.ToBase64String(SPTbytes);
+            var adminSaltBytes = Guid.NewGuid().ToByteArray();
+            var AdminPass = CryptoService.Encrypt(session["DEFAULT_ADMIN_PASSWORD"], Convert.ToBase64String(adminSaltBytes));
+            var AdminSalt = Convert.ToBase64String(adminSaltBytes);
 
             session.Log($"Updating Admin User password");
 
